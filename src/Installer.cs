@@ -243,6 +243,8 @@ namespace PDFPrinterInstall
             if (codeBase.StartsWith("file:///"))
             {
                 codeBase = codeBase.Substring(8); // strip off 'file:///'
+                if (Path.DirectorySeparatorChar == '/')
+                    codeBase = "/" + codeBase; // on Unix the third '/' is the root of the path
             }
             else if (codeBase.StartsWith("file://"))
             {
@@ -1117,7 +1119,7 @@ namespace PDFPrinterInstall
                 // Files\PriveNex\eDoc Driver".
                 TargetDir = TargetDir.Substring(0, TargetDir.Length - 1);
 
-                RegSetValueExA(phkResult, "", 0, 1, TargetDir, TargetDir.Length);
+                RegSetValueExA(phkResult, "", 0, 1, TargetDir, TargetDir.Length + 1);
                 // NoModify = 1 as a DWORD is written through the managed API into the same key.
                 Registry.SetValue("HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID, "NoModify", 1, RegistryValueKind.DWord);
             }
