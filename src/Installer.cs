@@ -589,7 +589,8 @@ namespace PDFPrinterInstall
             IntPtr lpType = IntPtr.Zero;
 
             // The spooler is stopped first so it releases the driver, monitor and processor DLLs
-            // before they are deleted. It is started again only after the files are gone.
+            // before they are deleted. It is started again after the files are gone, or at once
+            // when another installation still keeps them.
             StopSpooler();
             WriteIntoLogFile(DateTime.Now + " - In the UnInstall()");
             WriteIntoLogFile(DateTime.Now + " - START UNINSTALL DRIVER: " + DRIVER_NAME + "");
@@ -729,6 +730,17 @@ namespace PDFPrinterInstall
                 WriteIntoLogFile(DateTime.Now + " - SUCCESSFULLY UNINSTALLED: " + DRIVER_NAME + "");
                 WriteIntoLogFile(DateTime.Now + " - MACHINE HAVE TO REBOOT BUT IT NOT CORRECT CALL AUTOMATICALLY IN SILENT MODE.");
                 WriteIntoLogFile(DateTime.Now + " - *** UNINSTALL FINISHED SUCCESSFULLY ***");
+            }
+            else
+            {
+                // The shared files stay in place. The spooler stopped above is started again and
+                // the install mode is switched off.
+                StartSpooler();
+
+                if (m_bTerminalServer)
+                {
+                    dStopTerminalServerInstallMode();
+                }
             }
         }
 
@@ -1110,10 +1122,10 @@ namespace PDFPrinterInstall
             {
                 // UninstallString runs the copied executable with "/u", so removal works after the
                 // original setup folder is gone.
-                RegSetValueExA(phkResult, "UninstallString", 0, 1, uninstallFolder + @"\" + AssemblyName + " /u", 255);
-                RegSetValueExA(phkResult, "DisplayIcon", 0, 1, m_szSystemDir + @"\cpsfernau.ico", 255);
-                RegSetValueExA(phkResult, "DisplayName", 0, 1, DRIVER_NAME, 255);
-                RegSetValueExA(phkResult, "Version", 0, 1, DRIVER_VERSION, 255);
+                RegSetValueExA(phkResult, "UninstallString", 0, 1, uninstallFolder + @"\" + AssemblyName + " /u", (uninstallFolder + @"\" + AssemblyName + " /u").Length + 1);
+                RegSetValueExA(phkResult, "DisplayIcon", 0, 1, m_szSystemDir + @"\cpsfernau.ico", (m_szSystemDir + @"\cpsfernau.ico").Length + 1);
+                RegSetValueExA(phkResult, "DisplayName", 0, 1, DRIVER_NAME, DRIVER_NAME.Length + 1);
+                RegSetValueExA(phkResult, "Version", 0, 1, DRIVER_VERSION, DRIVER_VERSION.Length + 1);
                 // Drops the trailing backslash before the path is stored as the default value. For
                 // example, "C:\Program Files\PriveNex\eDoc Driver\" is stored as "C:\Program
                 // Files\PriveNex\eDoc Driver".
