@@ -698,6 +698,7 @@ namespace PDFPrinterInstall
                     {
                         WriteIntoLogFile(DateTime.Now + " - Error delete the target directory: " + ex.Message);
                     }
+                    RegCloseKey(m_hStartupInstallation);
                 }
 
                 DeleteFile(m_szSystemDir + @"\" + MONITOR_FILE);
@@ -810,7 +811,7 @@ namespace PDFPrinterInstall
                 }
             }
             // Terminal server install mode is switched on only after all early exits above, and it
-            // is switched off again at the end of a successful install.
+            // is switched off again before the install ends.
             if (m_bTerminalServer)
             {
                 dStartTerminalServerInstallMode();
@@ -918,6 +919,10 @@ namespace PDFPrinterInstall
             if (bAllFilesExist == false)
             {
                 WriteIntoLogFile(DateTime.Now + " - ERROR: One or more driver files cannot be found! Setup will exit!");
+                if (m_bTerminalServer)
+                {
+                    dStopTerminalServerInstallMode();
+                }
                 Environment.Exit(ExitCodes.EXIT_MISSING_INSTALLER_FILES);
             }
             /* Check for needed driver files - end */
@@ -1098,6 +1103,10 @@ namespace PDFPrinterInstall
                 TIFF_DLL, JPEG_DLL, DRIVER_TYPE, silentMode) != 0)
             {
                 WriteIntoLogFile(DateTime.Now + " - ERROR: Error in the dInstallBlackIcePrinter function! Setup will exit!");
+                if (m_bTerminalServer)
+                {
+                    dStopTerminalServerInstallMode();
+                }
                 Environment.Exit(ExitCodes.EXIT_ERROR_DURING_INSTALLING_WINDOWS);
             }
             WriteIntoLogFile(DateTime.Now + " - Printer Driver added successfully.");
@@ -1134,6 +1143,7 @@ namespace PDFPrinterInstall
                 RegSetValueExA(phkResult, "", 0, 1, TargetDir, TargetDir.Length + 1);
                 // NoModify = 1 as a DWORD is written through the managed API into the same key.
                 Registry.SetValue("HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID, "NoModify", 1, RegistryValueKind.DWord);
+                RegCloseKey(phkResult);
             }
             #endregion
 
@@ -1200,6 +1210,7 @@ namespace PDFPrinterInstall
                     dwBufferSize = dwBufferSize - 1;
 
                 RegSetValueExA(m_hStartupInstallation, "Black Ice Printer Drivers", 0, 1, dwBufferSize.ToString(), 2);
+                RegCloseKey(m_hStartupInstallation);
 
             }
         }
@@ -1229,6 +1240,7 @@ namespace PDFPrinterInstall
                 szSharingCount = "-1";
             if (szSharingCount == "0")
                 nResult = RegDeleteValueA(hKey, "Black Ice Printer Drivers");
+            RegCloseKey(hKey);
 
             return Convert.ToInt32(szSharingCount);
         }
