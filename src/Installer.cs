@@ -307,8 +307,8 @@ namespace PDFPrinterInstall
         /// </summary>
         private void start()
         {
-            IntPtr m_hStartupInstallation = IntPtr.Zero;
-            string m_szInstallDir = null;
+            IntPtr hKey = IntPtr.Zero;
+            string szUninstallKey = null;
             StringBuilder szResult, szPath;
 
             bool bInstallPrinter = false;
@@ -471,11 +471,11 @@ namespace PDFPrinterInstall
             // away.
             if (GUID.Length > 0)
             {
-                m_szInstallDir = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID;
+                szUninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID;
 
-                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, m_szInstallDir, 0, KEY_ALL_ACCESS, ref m_hStartupInstallation) == 0)
+                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, szUninstallKey, 0, KEY_ALL_ACCESS, ref hKey) == 0)
                 {
-                    RegCloseKey(m_hStartupInstallation);
+                    RegCloseKey(hKey);
                     bDriverRegistered = true;
 
                     WriteIntoLogFile(DateTime.Now + " - Installierter Drucker " + PRINTER_NAME + " erkannt");
@@ -583,8 +583,8 @@ namespace PDFPrinterInstall
         /// </summary>
         private void Uninstall()
         {
-            IntPtr m_hStartupInstallation = IntPtr.Zero;
-            string m_szPath, m_szInstallDir;
+            IntPtr hKey = IntPtr.Zero;
+            string szInstallDir, szUninstallKey;
             long dwBufferSize = 0;
             IntPtr lpType = IntPtr.Zero;
 
@@ -602,21 +602,21 @@ namespace PDFPrinterInstall
 
             // dwBufferSize is in/out for RegQueryValueEx. It passes the 255-byte buffer size in
             // and gets back the byte count, terminating null included.
-            m_szPath = new string('\0', 255);
+            szInstallDir = new string('\0', 255);
             dwBufferSize = 255;
 
-            m_szInstallDir = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID;
+            szUninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID;
 
-            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, m_szInstallDir, 0, KEY_READ, ref m_hStartupInstallation) == 0)
+            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, szUninstallKey, 0, KEY_READ, ref hKey) == 0)
             {
                 StringBuilder szPath = new StringBuilder(255);
                 // An empty value name reads the key's default value. Install() stores the target
                 // install directory there.
-                RegQueryValueEx(m_hStartupInstallation, "", IntPtr.Zero, ref lpType, szPath, ref dwBufferSize);
+                RegQueryValueEx(hKey, "", IntPtr.Zero, ref lpType, szPath, ref dwBufferSize);
                 // Cuts off the trailing null counted in dwBufferSize. For example, 38 bytes
                 // returned keeps the first 37 characters.
-                m_szPath = szPath.ToString().Substring(0, (int)dwBufferSize - 1);
-                RegCloseKey(m_hStartupInstallation);
+                szInstallDir = szPath.ToString().Substring(0, (int)dwBufferSize - 1);
+                RegCloseKey(hKey);
             }
 
             WriteIntoLogFile(DateTime.Now + " - Start uninstall driver call StartUninstall().");
@@ -687,18 +687,18 @@ namespace PDFPrinterInstall
                 DeleteFile(m_szPrintprocDir + @"\" + PROCESSOR_FILE);
 
                 // The install directory is deleted only while the uninstall key can still be
-                // opened. m_szPath came from that key's default value.
-                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, m_szInstallDir, 0, KEY_READ, ref m_hStartupInstallation) == 0)
+                // opened. szInstallDir came from that key's default value.
+                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, szUninstallKey, 0, KEY_READ, ref hKey) == 0)
                 {
                     try
                     {
-                        Directory.Delete(m_szPath, true);
+                        Directory.Delete(szInstallDir, true);
                     }
                     catch (Exception ex)
                     {
                         WriteIntoLogFile(DateTime.Now + " - Error delete the target directory: " + ex.Message);
                     }
-                    RegCloseKey(m_hStartupInstallation);
+                    RegCloseKey(hKey);
                 }
 
                 DeleteFile(m_szSystemDir + @"\" + MONITOR_FILE);
@@ -721,7 +721,7 @@ namespace PDFPrinterInstall
 
                 // The uninstall key is removed near the end, so an uninstall that stops early
                 // still appears as installed and can be run again.
-                RegDeleteKeyA(HKEY_LOCAL_MACHINE, m_szInstallDir);
+                RegDeleteKeyA(HKEY_LOCAL_MACHINE, szUninstallKey);
 
                 if (m_bTerminalServer)
                 {
@@ -1190,27 +1190,27 @@ namespace PDFPrinterInstall
         /// </summary>
         private void SetSharing(string param)
         {
-            long dwBufferSize = 0;
-            IntPtr m_hStartupInstallation = IntPtr.Zero;
+            long nSharingCount = 0;
+            IntPtr hKey = IntPtr.Zero;
 
-            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, "Software\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs", 0, KEY_ALL_ACCESS, ref m_hStartupInstallation) == 0)
+            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, "Software\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs", 0, KEY_ALL_ACCESS, ref hKey) == 0)
             {
 
                 // The current count is read first. -1 means the value does not exist yet and is
                 // handled as zero.
-                dwBufferSize = GetSharing();
+                nSharingCount = GetSharing();
 
-                if (dwBufferSize == -1)
-                    dwBufferSize = 0;
+                if (nSharingCount == -1)
+                    nSharingCount = 0;
 
                 if (param == "+")
-                    dwBufferSize = dwBufferSize + 1;
+                    nSharingCount = nSharingCount + 1;
 
-                if (param == "-" && dwBufferSize > 0)
-                    dwBufferSize = dwBufferSize - 1;
+                if (param == "-" && nSharingCount > 0)
+                    nSharingCount = nSharingCount - 1;
 
-                RegSetValueExA(m_hStartupInstallation, "Black Ice Printer Drivers", 0, 1, dwBufferSize.ToString(), 2);
-                RegCloseKey(m_hStartupInstallation);
+                RegSetValueExA(hKey, "Black Ice Printer Drivers", 0, 1, nSharingCount.ToString(), 2);
+                RegCloseKey(hKey);
 
             }
         }
