@@ -156,12 +156,9 @@ namespace PDFPrinterInstall
         [DllImport("advapi32", EntryPoint = "RegDeleteValueA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
         private static extern int RegDeleteValueA(IntPtr hKey, string lpSubKey);
 
-        /// <summary>
-        /// 131097 is 0x20019 (KEY_READ) and 983103 is 0xF003F (KEY_ALL_ACCESS).
-        /// </summary>
-        private const int KEY_READ = 131097;
+        private const int KEY_READ = 0x20019;
         private const long REG_DWORD = 4;
-        private const int KEY_ALL_ACCESS = 983103;
+        private const int KEY_ALL_ACCESS = 0xF003F;
         #endregion
 
         #region Driver Config Constants
@@ -201,10 +198,9 @@ namespace PDFPrinterInstall
 
         #region Windows Registry Structures
         /// <summary>
-        /// 2147483650 is 0x80000002, the predefined HKEY_LOCAL_MACHINE handle used with the raw
-        /// registry calls.
+        /// The predefined HKEY_LOCAL_MACHINE handle used with the raw registry calls.
         /// </summary>
-        private UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(2147483650u);
+        private UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
         #endregion
 
         #region Driver Config Structures
