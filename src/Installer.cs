@@ -397,7 +397,7 @@ namespace PDFPrinterInstall
                 /* Wrong driver type for terminal server */
                 if (DRIVER_TYPE == 0 | DRIVER_TYPE == 2 | DRIVER_TYPE == 1 | DRIVER_TYPE == 6 | DRIVER_TYPE == 8)
                 {
-                    Console.Error.WriteLine("This version of the driver will work correctly only on NT systems. Make sure you are using the correct driver files.", "Exit Install");
+                    Console.Error.WriteLine("This version of the driver will work correctly only on NT systems. Make sure you are using the correct driver files.");
                     WriteIntoLogFile(DateTime.Now + " - ERROR: This version of the driver will work correctly only on NT systems. Make sure you are using the correct driver files. Setup will exit.");
                     Environment.Exit(ExitCodes.EXIT_INSTALLER_TS_WRONG_DRIVER);
                 }
@@ -409,7 +409,7 @@ namespace PDFPrinterInstall
                 /* Wrong driver type for NT server */
                 if (DRIVER_TYPE == 7 | DRIVER_TYPE == 4 | DRIVER_TYPE == 5 | DRIVER_TYPE == 3 | DRIVER_TYPE == 9)
                 {
-                    Console.Error.WriteLine("Cannot detect Terminal Server. This driver will work only on Terminal Server. Setup will exit.", "Exit Install");
+                    Console.Error.WriteLine("Cannot detect Terminal Server. This driver will work only on Terminal Server. Setup will exit.");
                     WriteIntoLogFile(DateTime.Now + " - ERROR: Cannot detect Terminal Server. This driver will work only on Terminal Server. Setup will exit.");
                     Environment.Exit(ExitCodes.EXIT_INSTALLER_NOTS_WRONG_DRIVER);
                 }
@@ -424,7 +424,7 @@ namespace PDFPrinterInstall
             m_szPrintprocDir = szResult.ToString();
             if (iResultCode != 1)
             {
-                Console.Error.WriteLine("Error in the dGetPrintProcessorDirectoryVBExt() function.", "Exit Install");
+                Console.Error.WriteLine("Error in the dGetPrintProcessorDirectoryVBExt() function.");
                 WriteIntoLogFile(DateTime.Now + " - ERROR: Error in the dGetPrintProcessorDirectoryVBExt() function. Setup will exit.");
                 Environment.Exit(ExitCodes.EXIT_INSTALLER_UNKNOWN_ERROR);
             }
@@ -443,7 +443,7 @@ namespace PDFPrinterInstall
 
             if (iResultCode != 1)
             {
-                Console.Error.WriteLine("Error in the dGetPrinterDriverDirectoryVBExt() function.", "Exit Install");
+                Console.Error.WriteLine("Error in the dGetPrinterDriverDirectoryVBExt() function.");
                 WriteIntoLogFile(DateTime.Now + " - ERROR: Error in the dGetPrinterDriverDirectoryVBExt() function. Setup will exit.");
                 Environment.Exit(ExitCodes.EXIT_INSTALLER_UNKNOWN_ERROR);
             }
