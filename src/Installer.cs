@@ -104,7 +104,7 @@ namespace PDFPrinterInstall
         private const long EWX_FORCE = 4;
         #endregion
 
-        #region Registry Config Structures
+        #region INI File Functions
         [DllImport("kernel32", EntryPoint = "GetPrivateProfileStringW", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
         #endregion
@@ -161,7 +161,7 @@ namespace PDFPrinterInstall
         private const int KEY_ALL_ACCESS = 0xF003F;
         #endregion
 
-        #region Driver Config Constants
+        #region Driver DEVMODE Functions
         [DllImport(DevModeDll, EntryPoint = "LoadBlackIceDEVMODE", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
         private static extern IntPtr LoadBlackIceDEVMODE(string pName);
 
@@ -434,7 +434,7 @@ namespace PDFPrinterInstall
 
             szResult = new StringBuilder(260);
             // This four-character buffer, pre-filled with nulls, receives the boot drive letter.
-            // Line 422 appends the colon, so "C" becomes "C:". That value forms the root of the
+            // The colon is appended below, so "C" becomes "C:". That value forms the root of the
             // default TargetDir in Install().
             szPath = new StringBuilder("\0\0\0\0", 4);
             iResultCode = dGetPrinterDriverDirectoryVBExt(szResult, szPath);
@@ -1122,7 +1122,7 @@ namespace PDFPrinterInstall
             File.Copy(GetAssemblyLocation() + @"\" + UninstallDll,   uninstallFolder + @"\" + UninstallDll,  true);
             File.Copy(GetAssemblyLocation() + @"\" + DevModeDll,     uninstallFolder + @"\" + DevModeDll,    true);
 
-            #region Unistall Registry 
+            #region Uninstall Registry
             if (RegCreateKeyA(HKEY_LOCAL_MACHINE, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + GUID, ref phkResult) == 0)
             {
                 // UninstallString runs the copied executable with "/u", so removal works after the
