@@ -1127,8 +1127,10 @@ namespace PDFPrinterInstall
             {
                 // UninstallString runs the copied executable with "/u", so removal works after the
                 // original setup folder is gone.
-                RegSetValueExA(phkResult, "UninstallString", 0, 1, uninstallFolder + @"\" + AssemblyName + " /u", (uninstallFolder + @"\" + AssemblyName + " /u").Length + 1);
-                RegSetValueExA(phkResult, "DisplayIcon", 0, 1, m_szSystemDir + @"\cpsfernau.ico", (m_szSystemDir + @"\cpsfernau.ico").Length + 1);
+                string szUninstallString = uninstallFolder + @"\" + AssemblyName + " /u";
+                string szDisplayIcon = m_szSystemDir + @"\cpsfernau.ico";
+                RegSetValueExA(phkResult, "UninstallString", 0, 1, szUninstallString, szUninstallString.Length + 1);
+                RegSetValueExA(phkResult, "DisplayIcon", 0, 1, szDisplayIcon, szDisplayIcon.Length + 1);
                 RegSetValueExA(phkResult, "DisplayName", 0, 1, DRIVER_NAME, DRIVER_NAME.Length + 1);
                 RegSetValueExA(phkResult, "Version", 0, 1, DRIVER_VERSION, DRIVER_VERSION.Length + 1);
                 // Drops the trailing backslash before the path is stored as the default value. For
